@@ -43,6 +43,7 @@ namespace RunOSUpdate
                 // Try to save device calibration
                 //
                 lblText.Text = "Copying configuration";
+                lblText.Refresh();
                 if (File.Exists("\\windows\\tchcalib.dat"))
                 {
                     File.Copy("\\windows\\tchcalib.dat", "\\storage card\\tchcalib.dat", true);
@@ -55,21 +56,24 @@ namespace RunOSUpdate
                     if (touchKey != null)
                     {
                         string touchData = touchKey.GetValue("CalibrationData") as string;
-                        byte[] touchBytes = Encoding.Unicode.GetBytes(touchData);
-                        // compute checksum
-                        int checksum = 0;
-                        // Each byte is added as 0..255, so "AB" (41 00 42 00) sums to 131 and is
-                        // written little-endian as 83 00 00 00.
-                        for (int idx = 0; idx < touchBytes.Length; idx++)
-                            checksum += touchBytes[idx];
-                        byte[] checkBytes = BitConverter.GetBytes(checksum);
-                        // write calibration file
-                        using (FileStream fs = File.Create("\\storage card\\tchcalib.dat"))
-                        {
-                            fs.Write(checkBytes, 0, checkBytes.Length);
-                            fs.Write(touchBytes, 0, touchBytes.Length);
-                        }
                         touchKey.Close();
+                        if (touchData != null)
+                        {
+                            byte[] touchBytes = Encoding.Unicode.GetBytes(touchData);
+                            // compute checksum
+                            int checksum = 0;
+                            // Each byte is added as 0..255, so "AB" (41 00 42 00) sums to 131 and is
+                            // written little-endian as 83 00 00 00.
+                            for (int idx = 0; idx < touchBytes.Length; idx++)
+                                checksum += touchBytes[idx];
+                            byte[] checkBytes = BitConverter.GetBytes(checksum);
+                            // write calibration file
+                            using (FileStream fs = File.Create("\\storage card\\tchcalib.dat"))
+                            {
+                                fs.Write(checkBytes, 0, checkBytes.Length);
+                                fs.Write(touchBytes, 0, touchBytes.Length);
+                            }
+                        }
                     }
                 }
 
@@ -92,14 +96,14 @@ namespace RunOSUpdate
                     using (StreamWriter regWriter = File.CreateText(regDumpFolder + @"regdump"))
                     {
                         // OS launch settings
-                        RegistryKey launchKey = Registry.LocalMachine.OpenSubKey(@"Software\OemLaunch", false);
-                        if (launchKey != null)
-                            DumpTreeToWriter(regWriter.WriteLine, launchKey);
+                        using (RegistryKey launchKey = Registry.LocalMachine.OpenSubKey(@"Software\OemLaunch", false))
+                            if (launchKey != null)
+                                DumpTreeToWriter(regWriter.WriteLine, launchKey);
     
                         // ticketer settings
-                        RegistryKey ticketerKey = Registry.LocalMachine.OpenSubKey(@"Software\Ticketer", false);
-                        if (ticketerKey != null)
-                            DumpTreeToWriter(regWriter.WriteLine, ticketerKey);
+                        using (RegistryKey ticketerKey = Registry.LocalMachine.OpenSubKey(@"Software\Ticketer", false))
+                            if (ticketerKey != null)
+                                DumpTreeToWriter(regWriter.WriteLine, ticketerKey);
                     }
                 }
 
@@ -107,6 +111,7 @@ namespace RunOSUpdate
                 // Copy application files to storage card
                 //
                 lblText.Text = Environment.NewLine + "Copying application";
+                lblText.Refresh();
                 // The folder variable is reused for the application copy; deleting it first keeps
                 // files removed from the source from surviving in the copy.
                 regDumpFolder = "\\storage card\\temp\\bspupdater\\intel";
@@ -121,6 +126,7 @@ namespace RunOSUpdate
                 // Find setup files
                 //
                 lblText.Text = Environment.NewLine + "Copying setup";
+                lblText.Refresh();
                 DirectoryInfo diOSBSP = new DirectoryInfo(Path.Combine(BSPPath, "OEM"));
                 if (!diOSBSP.Exists)
                     throw new ApplicationException("Setup files not found");
@@ -153,7 +159,8 @@ namespace RunOSUpdate
         /// <summary>
         /// Writes "#" plus the key path, then one "Kind:text" line per value, then recurses
         /// depth-first into subkeys. Binary values become dash-separated hex, such as "01-0A";
-        /// other listed kinds use ToString. Any other kind throws and aborts the dump.
+        /// multi-strings are joined by NUL characters, as the registry stores them; other listed
+        /// kinds use ToString. Any other kind throws and aborts the dump.
         /// </summary>
         public static void DumpTreeToWriter(Action<string> writer, RegistryKey key)
         {
@@ -170,9 +177,11 @@ namespace RunOSUpdate
                     case RegistryValueKind.Binary:
                         valText += BitConverter.ToString((byte[])key.GetValue(valName));
                         break;
+                    case RegistryValueKind.MultiString:
+                        valText += String.Join("\0", (string[])key.GetValue(valName));
+                        break;
                     case RegistryValueKind.DWord:
                     case RegistryValueKind.ExpandString:
-                    case RegistryValueKind.MultiString:
                     case RegistryValueKind.QWord:
                     case RegistryValueKind.String:
                     case RegistryValueKind.Unknown:
@@ -186,7 +195,8 @@ namespace RunOSUpdate
 
             // dump subkeys
             foreach (string subkeyName in key.GetSubKeyNames())
-                DumpTreeToWriter(writer, key.OpenSubKey(subkeyName));
+                using (RegistryKey subkey = key.OpenSubKey(subkeyName))
+                    DumpTreeToWriter(writer, subkey);
         }
 
         /// <summary>

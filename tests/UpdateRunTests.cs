@@ -68,7 +68,13 @@ namespace RunOSUpdate.Tests
         {
             string saved = Path.Combine(Card, "tchcalib.dat");
             using (RegistryKey touch = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DEVICEMAP\TOUCH"))
+            {
+                // Without the value nothing is saved, and the run goes on to stage the setup.
+                Run(_bsp);
+                Assert.False(File.Exists(saved));
+                Assert.True(File.Exists("/OEM/setup.txt"));
                 touch.SetValue("CalibrationData", "AB");
+            }
             Run(_bsp);
             Assert.Equal(new byte[] { 0x83, 0, 0, 0, 0x41, 0, 0x42, 0 }, File.ReadAllBytes(saved));
 
@@ -85,7 +91,7 @@ namespace RunOSUpdate.Tests
             {
                 launch.SetValue("Flags", new byte[] { 1, 10 }, RegistryValueKind.Binary);
                 using (RegistryKey app = launch.CreateSubKey("App"))
-                    app.SetValue("Path", @"\intel\app.exe");
+                    app.SetValue("Files", new[] { "app.exe", "db.txt" });
             }
             using (RegistryKey ticketer = Registry.LocalMachine.CreateSubKey(@"Software\Ticketer"))
                 ticketer.SetValue("Port", 3, RegistryValueKind.DWord);
@@ -93,7 +99,7 @@ namespace RunOSUpdate.Tests
             string[] expected =
             {
                 @"#HKEY_LOCAL_MACHINE\Software\OemLaunch", "Flags=Binary:01-0A",
-                @"#HKEY_LOCAL_MACHINE\Software\OemLaunch\App", @"Path=String:\intel\app.exe",
+                @"#HKEY_LOCAL_MACHINE\Software\OemLaunch\App", "Files=MultiString:app.exe\0db.txt",
                 @"#HKEY_LOCAL_MACHINE\Software\Ticketer", "Port=DWord:3",
             };
             string[] lines = File.ReadAllLines(dump);
